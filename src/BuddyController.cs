@@ -132,9 +132,9 @@ internal sealed class BuddyController : MonoBehaviour
             // the two modes never go ahead together: lifting off gets the rider down.
             if (_riding.Carrier != 0 && Game.DeskSwarmPiloting())
             {
-                // Dismount.Stay leaves the rider where they are, inside the ship, instead of
+                // Dismount.None leaves the rider where they are, inside the ship, instead of
                 // placing them beside or standing.
-                _riding.Stop(_me, _buddies, Dismount.Stay);
+                _riding.Stop(_me, _buddies, Dismount.None);
                 Notice("Desk Swarm took off, so you got off");
             }
             _following.Update(_me, _move, _buddies, _riding);

@@ -94,7 +94,7 @@ namespace BuddyUp
             if (!me.IsFocus)
             {
                 var action = Sitting.SitToRide(out var reason, out int anim);
-                if (action != SitResult.Done)
+                if (action != SitResult.Sat)
                 {
                     wait = action == SitResult.Wait;
                     return "Can't climb on: " + reason;
@@ -130,7 +130,7 @@ namespace BuddyUp
                 // standing up puts us.
                 if (_haveStandSpot)
                 {
-                    Game.PlaceSeated(me, _standSpot, _standYaw, updateOrigin: true);
+                    Game.PlaceSeated(me, _standSpot, _standYaw, moveCamera: true);
                     Game.SetStandSpot(me, _standSpot, _standYaw);
                 }
                 // With Dismount.Beside we only stand if we are still in the animation we sat in to

@@ -56,7 +56,7 @@ namespace BuddyUp
                 {
                     ulong id = Find(buddies.Requests, typed, "asking to be your buddy", out string why);
                     if (id == 0) return "! " + why;
-                    buddies.Answer(id, accepted: verb == "yes");
+                    buddies.Answer(id, yes: verb == "yes");
                     return verb == "yes"
                         ? "You and " + Name(id) + " are buddies now!"
                         : "Said no to " + Name(id) + ".";

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+
+namespace BuddyUp.Tests
+{
+    // One copy of the start, as one player runs it, in a load context of its own: its own engine,
+    // game, Steam, mod loader and plugin, so that two copies can share a session in one test.
+    // Frames run back to back on a clock of 1/30 s a frame.
+    public sealed class Copy
+    {
+        static readonly string Build = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        static readonly string Root = Path.GetFullPath(Path.Combine(Build, "..", "..", "..", ".."));
+        static readonly string Config = Path.GetFileName(Path.GetDirectoryName(Build));
+        public static readonly string Plugin = Path.Combine(Root, "src", "bin", Config, "net10.0", "BuddyUp.dll");
+
+        readonly Context _context = new(Path.Combine(Root, "stubs", "bin", Config, "net10.0"));
+        readonly StringWriter _out = new();
+        readonly object _host;
+
+        public Copy(string name, ulong id, string lobby)
+        {
+            Folder = Path.Combine(lobby, "..", name);
+            var host = _context.Stubs.GetType("Stubs.Host");
+            _host = Activator.CreateInstance(host, new object[] { new[] { "--name", name, "--id", id.ToString(), "--lobby", lobby, "--folder", Folder, "--plugin", Plugin }, _out });
+            Id = id;
+            Call("Start");
+        }
+
+        public ulong Id { get; }
+        public string Folder { get; }
+
+        // A type of this copy's engine, game or plugin.
+        public Type Type(string name) => _context.Assemblies.Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+
+        object Call(string method, params object[] args) => _host.GetType().GetMethod(method).Invoke(_host, args);
+
+        // Runs an input line and gives what it printed, with anything printed since the last call.
+        public string Do(string line)
+        {
+            Call("Line", line);
+            return Take();
+        }
+
+        public string Take()
+        {
+            var text = _out.ToString();
+            _out.GetStringBuilder().Clear();
+            return text;
+        }
+
+        public void Frame() => Call("Frame");
+
+        sealed class Context : AssemblyLoadContext
+        {
+            public Context(string stubs) : base(isCollectible: false)
+            {
+                Stubs = LoadFromAssemblyPath(Path.Combine(stubs, "Stubs.dll"));
+            }
+
+            public Assembly Stubs { get; }
+
+            protected override Assembly Load(AssemblyName name) =>
+                name.Name == "Stubs" ? Stubs : null;
+        }
+    }
+}
+
+namespace BuddyUp.Tests
+{
+    // A lobby folder of its own, and the copies that joined it.
+    public sealed class Session : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddyup-" + Guid.NewGuid().ToString("N"));
+        readonly List<Copy> _copies = new();
+
+        public string Lobby => Path.Combine(_dir, "lobby");
+
+        public Copy Join(string name, ulong id)
+        {
+            var copy = new Copy(name, id, Lobby);
+            _copies.Add(copy);
+            return copy;
+        }
+
+        // Every copy runs its frames for that long, a frame each in turn.
+        public void Wait(float seconds)
+        {
+            for (var i = 0; i < (int)Math.Round(seconds * 30f); i++)
+                foreach (var copy in _copies) copy.Frame();
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+    }
+}
