@@ -175,8 +175,10 @@ namespace Stubs
 
         void Click(string text, int button)
         {
-            var drawn = GUI.Drawn.FirstOrDefault(d => text == "icon" ? d.Image : Plain(d.Text).Equals(text, StringComparison.OrdinalIgnoreCase))
-                ?? GUI.Drawn.FirstOrDefault(d => d.Kind is "Button" or "Toggle" && Plain(d.Text).Contains(text, StringComparison.OrdinalIgnoreCase));
+            // A control drawn with just that text, then one whose text holds it.
+            var controls = GUI.Drawn.Where(d => d.Kind is "Button" or "Toggle").ToList();
+            var drawn = controls.FirstOrDefault(d => text == "icon" ? d.Image : Plain(d.Text).Equals(text, StringComparison.OrdinalIgnoreCase))
+                ?? controls.FirstOrDefault(d => Plain(d.Text).Contains(text, StringComparison.OrdinalIgnoreCase));
             if (drawn == null) { _out.WriteLine($"Nothing drawn with \"{text}\" to click. Try screen."); return; }
             // The mouse gets there first, and clicks the frame after.
             Input.MoveMouse(new Vector2(drawn.Rect.x + drawn.Rect.width / 2f, drawn.Rect.y + drawn.Rect.height / 2f));
@@ -184,6 +186,8 @@ namespace Stubs
             Input.Click(button);
             Frame();
             var world = MonoSingleton<InputManager>.I.IsMouseButton0Down;
+            // The plugin acts on a click in the frame after it was drawn.
+            Frame();
             _out.WriteLine($"{(button == 0 ? "Clicked" : "Right-clicked")} {drawn.Kind} \"{Plain(drawn.Text)}\"" +
                 (button == 0 ? world ? "; the game got the click too." : "; the game didn't get the click." : "."));
         }
@@ -192,7 +196,7 @@ namespace Stubs
         {
             foreach (var d in GUI.Drawn)
                 _out.WriteLine($"{d.Kind,-7}{d.Rect,-22}{(d.Image ? "[icon] " : "")}\"{d.Text}\"{(d.Tooltip != null ? $" ({d.Tooltip})" : "")}" +
-                    (d.Style is "" or null ? "" : $" {d.Style}") + (d.Enabled ? "" : " disabled"));
+                    (d.Style is "" or null ? "" : $" {d.Style}") + (d.Look is "" or null ? "" : $" ({d.Look})") + (d.Enabled ? "" : " disabled"));
         }
 
         void Hold(float x, float z, float seconds)

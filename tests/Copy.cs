@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -54,6 +55,14 @@ namespace BuddyUp.Tests
 
         public void Frame() => Call("Frame");
 
+        // Where `where` puts a player on this copy, and whether they are seated.
+        public (float X, float Y, float Z, bool Seated) Where(string name)
+        {
+            var line = Do("where").Split('\n').First(l => l.StartsWith(name + " "));
+            var numbers = line[(line.IndexOf('(') + 1)..line.IndexOf(')')].Split(", ").Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray();
+            return (numbers[0], numbers[1], numbers[2], line.Contains("seated"));
+        }
+
         sealed class Context : AssemblyLoadContext
         {
             public Context(string stubs) : base(isCollectible: false)
@@ -86,11 +95,29 @@ namespace BuddyUp.Tests
             return copy;
         }
 
-        // Every copy runs its frames for that long, a frame each in turn.
-        public void Wait(float seconds)
+        // The player's folder (config and log), which a test may fill before the player joins.
+        public string FolderOf(string name) => Path.Combine(Lobby, "..", name);
+
+        // The copies (all of them when none is named) run their frames for that long, a frame each in turn.
+        public void Wait(float seconds, params Copy[] only)
         {
             for (var i = 0; i < (int)Math.Round(seconds * 30f); i++)
-                foreach (var copy in _copies) copy.Frame();
+                foreach (var copy in only.Length > 0 ? only : _copies.ToArray()) copy.Frame();
+        }
+
+        // Two players who found each other and became buddies.
+        public (Copy, Copy) Buddies(string first, string second)
+        {
+            var a = Join(first, 1);
+            var b = Join(second, 2);
+            Wait(1);
+            a.Do("buddy " + second);
+            Wait(0.5f);
+            b.Do("buddy yes " + first);
+            Wait(0.5f);
+            a.Take();
+            b.Take();
+            return (a, b);
         }
 
         public void Dispose()

@@ -113,7 +113,13 @@ namespace UnityEngine
     public sealed class GUISkin
     {
         public GUIStyle label { get; } = new() { name = "label", padding = new RectOffset(2, 2, 2, 2) };
-        public GUIStyle button { get; } = new() { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
+        public GUIStyle button { get; } = new()
+        {
+            name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3),
+            hover = { background = new Texture2D(1, 1) { name = "hover" } },
+            onNormal = { background = new Texture2D(1, 1) { name = "on" } },
+            onHover = { background = new Texture2D(1, 1) { name = "on hover" } },
+        };
         public GUIStyle toggle { get; } = new() { name = "toggle", padding = new RectOffset(16, 0, 2, 2) };
         public GUIStyle box { get; } = new() { name = "box", alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4) };
     }
@@ -150,8 +156,8 @@ namespace UnityEngine
         }
     }
 
-    // One thing drawn in the last OnGUI pass.
-    public sealed record Drawn(string Kind, Rect Rect, string Text, string Tooltip, bool Image, string Style, bool Enabled);
+    // One thing drawn in the last OnGUI pass. Look is the name of the style's background, such as "on" for a button shown as picked.
+    public sealed record Drawn(string Kind, Rect Rect, string Text, string Tooltip, bool Image, string Style, string Look, bool Enabled);
 
     public static class GUI
     {
@@ -181,7 +187,7 @@ namespace UnityEngine
             var a = matrix.MultiplyPoint3x4(new Vector3(rect.x, rect.y, 0f));
             var b = matrix.MultiplyPoint3x4(new Vector3(rect.xMax, rect.yMax, 0f));
             var screen = new Rect(a.x, a.y, b.x - a.x, b.y - a.y);
-            _pass.Add(new Drawn(kind, screen, content.text, content.tooltip, content.image != null, style?.name, enabled));
+            _pass.Add(new Drawn(kind, screen, content.text, content.tooltip, content.image != null, style?.name, style?.normal.background?.name, enabled));
             var e = Event.current;
             if (kind is "Label" or "Box" || !enabled || e.type != EventType.MouseDown || !screen.Contains(e.Screen)) return false;
             e.Use();
