@@ -141,7 +141,7 @@ namespace Stubs
 
         public void Line(string line)
         {
-            line = line.Trim();
+            line = line.TrimStart();
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) return;
             var rest = line[words[0].Length..].Trim();
@@ -152,7 +152,7 @@ namespace Stubs
                 {
                     case var command when DevConsole.Has(command): _out.WriteLine(DevConsole.Run(line)); break;
                     case "help": _out.WriteLine(rest.Length == 0 ? Inputs + "\n" + DevConsole.Help("") : DevConsole.Help(rest)); break;
-                    case "tab": foreach (var c in DevConsole.Complete(rest)) _out.WriteLine(c); break;
+                    case "tab": foreach (var c in DevConsole.Complete(line[words[0].Length..].TrimStart())) _out.WriteLine(c); break;
                     case "key": Input.PressKey(Enum.Parse<KeyCode>(rest, true)); Frame(); break;
                     case "click": Click(rest, 0); break;
                     case "rclick": Click(rest, 1); break;

@@ -60,10 +60,8 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, T defaultValue)
         {
             _file = file;
-            DefaultValue = _value = defaultValue;
+            Default = _value = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {
@@ -78,7 +76,7 @@ namespace BepInEx.Configuration
         }
 
         internal override object Boxed { get => _value; set => _value = (T)value; }
-        internal override object Default => DefaultValue;
+        internal override object Default { get; }
         internal override Type SettingType => typeof(T);
     }
 
@@ -103,8 +101,6 @@ namespace BepInEx.Configuration
                     _read[(section, line[..eq].Trim())] = line[(eq + 1)..].Trim();
             }
         }
-
-        public string ConfigFilePath => _path;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));

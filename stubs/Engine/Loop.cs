@@ -79,7 +79,6 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static int frameCount { get; private set; }
 
@@ -88,18 +87,15 @@ namespace UnityEngine
             frameCount++;
             unscaledDeltaTime = deltaTime = dt;
             unscaledTime += dt;
-            time += dt;
         }
     }
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        None = 0, Space = 32,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         UpArrow = 273, DownArrow, RightArrow, LeftArrow,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        LeftShift = 304, LeftControl = 306, Mouse0 = 323, Mouse1,
     }
 
     // What the player's hands do. The start queues key presses, mouse moves, clicks and stick
@@ -113,7 +109,6 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; private set; }
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Down.Contains(key);
         public static bool GetMouseButtonDown(int button) => _button == button;
         public static float GetAxisRaw(string axis) => Axes.TryGetValue(axis, out var v) ? v : 0f;
 

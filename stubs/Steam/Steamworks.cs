@@ -27,7 +27,7 @@ namespace Steamworks
     public enum EChatEntryType { Invalid = 0, ChatMsg = 1 }
 
     [Flags]
-    public enum EChatMemberStateChange : uint { Entered = 0x1, Left = 0x2, Disconnected = 0x4, Kicked = 0x8, Banned = 0x10 }
+    public enum EChatMemberStateChange : uint { Entered = 0x1, Left = 0x2 }
 
     public struct LobbyChatMsg_t
     {
@@ -41,7 +41,6 @@ namespace Steamworks
     {
         public ulong m_ulSteamIDLobby;
         public ulong m_ulSteamIDUserChanged;
-        public ulong m_ulSteamIDMakingChange;
         public uint m_rgfChatMemberStateChange;
     }
 
@@ -177,7 +176,7 @@ namespace Steamworks
             if (!Joined) return;
             var now = MemberIds();
             foreach (var id in now.Except(_members)) Changed(id, EChatMemberStateChange.Entered);
-            foreach (var id in _members.Except(now)) Changed(id, EChatMemberStateChange.Left);
+            var gone = _members.Except(now).ToList();
             _members = now;
             foreach (var (sender, body) in ReadNew())
             {
@@ -189,12 +188,14 @@ namespace Steamworks
                     m_ulSteamIDLobby = Id, m_ulSteamIDUser = sender, m_eChatEntryType = (byte)EChatEntryType.ChatMsg, m_iChatID = (uint)chatId,
                 });
             }
+            // What a member said before leaving comes before their leaving, as on Steam.
+            foreach (var id in gone) Changed(id, EChatMemberStateChange.Left);
         }
 
         static void Changed(ulong id, EChatMemberStateChange change) =>
             Callback<LobbyChatUpdate_t>.Raise(new LobbyChatUpdate_t
             {
-                m_ulSteamIDLobby = Id, m_ulSteamIDUserChanged = id, m_ulSteamIDMakingChange = id, m_rgfChatMemberStateChange = (uint)change,
+                m_ulSteamIDLobby = Id, m_ulSteamIDUserChanged = id, m_rgfChatMemberStateChange = (uint)change,
             });
 
         // Whole lines written since the last read; a line still being written waits for the next.
