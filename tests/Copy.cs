@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 
 namespace BuddyUp.Tests
@@ -26,9 +28,28 @@ namespace BuddyUp.Tests
         {
             Folder = Path.Combine(lobby, "..", name);
             var host = _context.Stubs.GetType("Stubs.Host");
-            _host = Activator.CreateInstance(host, new object[] { new[] { "--name", name, "--id", id.ToString(), "--lobby", lobby, "--folder", Folder, "--plugin", Plugin }, _out });
+            _host = Activator.CreateInstance(host, new object[] { new[] { "--name", name, "--id", id.ToString(), "--lobby", lobby, "--folder", Folder, "--plugin", OwnPlugin() }, _out });
             Id = id;
             Call("Start");
+        }
+
+        // Harmony finds a patch's method again by its module's MVID among all the process's assemblies, so
+        // each copy loads the plugin from a folder of its own with an MVID of its own, or its patches may
+        // call another copy's plugin.
+        string OwnPlugin()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "plugins", Guid.NewGuid().ToString("N"))).FullName;
+            File.Copy(Path.Combine(Path.GetDirectoryName(Plugin), "0Harmony.dll"), Path.Combine(folder, "0Harmony.dll"));
+            var bytes = File.ReadAllBytes(Plugin);
+            using (var pe = new PEReader(new MemoryStream(bytes)))
+            {
+                var metadata = pe.GetMetadataReader();
+                var mvid = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+                var start = pe.PEHeaders.MetadataStartOffset;
+                Guid.NewGuid().ToByteArray().CopyTo(bytes, start + bytes.AsSpan(start).IndexOf(mvid));
+            }
+            File.WriteAllBytes(Path.Combine(folder, "BuddyUp.dll"), bytes);
+            return Path.Combine(folder, "BuddyUp.dll");
         }
 
         public ulong Id { get; }
@@ -59,7 +80,8 @@ namespace BuddyUp.Tests
         public (float X, float Y, float Z, bool Seated) Where(string name)
         {
             var line = Do("where").Split('\n').First(l => l.StartsWith(name + " "));
-            var numbers = line[(line.IndexOf('(') + 1)..line.IndexOf(')')].Split(", ").Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray();
+            var at = line.IndexOf(" at (") + 5;
+            var numbers = line[at..line.IndexOf(')', at)].Split(", ").Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray();
             return (numbers[0], numbers[1], numbers[2], line.Contains("seated"));
         }
 
