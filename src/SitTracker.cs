@@ -8,7 +8,7 @@ namespace BuddyUp
     internal sealed class SitTracker
     {
         private PlayerFocusController _moving;   // who BeforeMove was told about since the last Update
-        private Vector3 _shared;                 // where the seat was last shared
+        private Vector3? _shared;                // where the seat was last shared, while seated
 
         // Right before the mod moves the seated local player.
         public void BeforeMove(PlayerFocusController me) => _moving = me;
@@ -18,7 +18,9 @@ namespace BuddyUp
         {
             var moved = _moving;
             _moving = null;
-            if (me == null || moved != me || !me.IsFocus || (me.transform.position - _shared).sqrMagnitude < 0.0001f) return;
+            // Standing up ends the seat; the game shares the next one itself when they sit down.
+            if (me == null || !me.IsFocus) { _shared = null; return; }
+            if (moved != me || _shared is Vector3 at && (me.transform.position - at).sqrMagnitude < 0.0001f) return;
             _shared = me.transform.position;
             me.ShareSeat();
         }

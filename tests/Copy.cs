@@ -20,6 +20,7 @@ namespace BuddyUp.Tests
         static readonly string Config = Path.GetFileName(Path.GetDirectoryName(Build));
         public static readonly string Plugin = Path.Combine(Root, "src", "bin", Config, "net10.0", "BuddyUp.dll");
 
+        static readonly object Loading = new();
         readonly Context _context = new(Path.Combine(Root, "stubs", "bin", Config, "net10.0"));
         readonly StringWriter _out = new();
         readonly object _host;
@@ -30,7 +31,9 @@ namespace BuddyUp.Tests
             var host = _context.Stubs.GetType("Stubs.Host");
             _host = Activator.CreateInstance(host, new object[] { new[] { "--name", name, "--id", id.ToString(), "--lobby", lobby, "--folder", Folder, "--plugin", OwnPlugin() }, _out });
             Id = id;
-            Call("Start");
+            // Loading patches the game through Harmony, whose state is shared by the whole process:
+            // one copy at a time, also across tests running in parallel.
+            lock (Loading) Call("Start");
         }
 
         // Harmony finds a patch's method again by its module's MVID among all the process's assemblies, so

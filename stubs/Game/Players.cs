@@ -147,7 +147,7 @@ public sealed class PlayerFocusController : NetworkIdentity
 [DefaultExecutionOrder(-20)]
 public sealed class PlayerMovementController : MonoBehaviour
 {
-    const float Gravity = 9.81f, JumpSpeed = 5f, Radius = 0.3f;
+    const float Gravity = 20f, JumpSpeed = 5f, Radius = 0.3f;
 
     public MovementState MovementState = MovementState.Normal;
     public bool IsSwim, IsTurbo, IsInWater, IsAnimation, IsStair;
