@@ -57,6 +57,7 @@ namespace BuddyUp.Tests
 
         public ulong Id { get; }
         public string Folder { get; }
+        public string ConfigFile => Path.Combine(Folder, "BepInEx", "config", "cylatec.ontogether.buddyup.cfg");
 
         // A type of this copy's engine, game or plugin.
         public Type Type(string name) => _context.Assemblies.Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
@@ -120,8 +121,14 @@ namespace BuddyUp.Tests
             return copy;
         }
 
-        // The player's folder (config and log), which a test may fill before the player joins.
-        public string FolderOf(string name) => Path.Combine(Lobby, "..", name);
+        // Writes a player's config file before they join, as a player edits it; gives its path.
+        public string Config(string name, string text)
+        {
+            var path = Path.Combine(Lobby, "..", name, "BepInEx", "config", "cylatec.ontogether.buddyup.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
 
         // The copies (all of them when none is named) run their frames for that long, a frame each in turn.
         public void Wait(float seconds, params Copy[] only)

@@ -17,7 +17,7 @@ namespace BuddyUp.Tests
             Assert.Contains("[Info : Buddy Up] Buddy Up 0.2.1 loaded. Click its icon to open its window.", printed);
             Assert.Contains("Buddy Up 0.2.1 loaded.", File.ReadAllText(Path.Combine(ann.Folder, "BepInEx", "LogOutput.log")));
 
-            var config = File.ReadAllText(Path.Combine(ann.Folder, "BepInEx", "config", "cylatec.ontogether.buddyup.cfg"));
+            var config = File.ReadAllText(ann.ConfigFile);
             foreach (var line in new[] { "WindowKey = None", "RideHeight = 0.35", "RideActivity = StableDance", "RideChoice = 0", "Walk = Beside",
                 "WalkGap = 1", "SitTogether = true", "CatchUp = true", "CatchUpDistance = 25", "ShowNotices = true", "ShowIcon = true", "DebugLog = false" })
                 Assert.Contains(line, config);

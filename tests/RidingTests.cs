@@ -21,11 +21,7 @@ namespace BuddyUp.Tests
         // Ann on her buddy Bob's head, with a config file for one of them.
         static (Copy, Copy) AnnOnBob(Session session, string name = null, string config = null)
         {
-            if (name != null)
-            {
-                var folder = Directory.CreateDirectory(Path.Combine(session.FolderOf(name), "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(folder.FullName, "cylatec.ontogether.buddyup.cfg"), config);
-            }
+            if (name != null) session.Config(name, config);
             var (ann, bob) = session.Buddies("Ann", "Bob");
             if (name != "Bob") { ann.Do("ride Bob"); session.Wait(1); }
             return (ann, bob);
@@ -137,7 +133,7 @@ namespace BuddyUp.Tests
         {
             using var session = new Session();
             var (ann, bob) = AnnOnBob(session, "Ann", "[Riding]\nRideHeight = 1.4\n");
-            var config = Path.Combine(ann.Folder, "BepInEx", "config", "cylatec.ontogether.buddyup.cfg");
+            var config = ann.ConfigFile;
             OnHead(bob, "Ann", "Bob", 1.4f);
 
             ann.Do("click icon");

@@ -6,14 +6,6 @@ namespace BuddyUp.Tests
 {
     public class WindowTests
     {
-        static string ConfigOf(Session session, string name, string text)
-        {
-            var path = Path.Combine(session.FolderOf(name), "BepInEx", "config", "cylatec.ontogether.buddyup.cfg");
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            return path;
-        }
-
         // Moves the mouse to a screen point, clicks there, and says whether the game got the click.
         static bool GameGetsClickAt(Copy copy, float x, float y)
         {
@@ -85,7 +77,7 @@ namespace BuddyUp.Tests
         public void TheWindowKeyFromTheConfigOpensAndClosesTheWindow()
         {
             using var session = new Session();
-            ConfigOf(session, "Ann", "[Keys]\nWindowKey = F7\n");
+            session.Config("Ann", "[Keys]\nWindowKey = F7\n");
             var ann = session.Join("Ann", 1);
             ann.Do("key F7");
             var open = ann.Do("screen");
@@ -130,7 +122,7 @@ namespace BuddyUp.Tests
         public void NoticesLastFourSecondsUnlessSwitchedOff()
         {
             using var session = new Session();
-            ConfigOf(session, "Ann", "[Display]\nShowNotices = false\n");
+            session.Config("Ann", "[Display]\nShowNotices = false\n");
             var ann = session.Join("Ann", 1);
             var bob = session.Join("Bob", 2);
             session.Wait(1);
@@ -148,7 +140,7 @@ namespace BuddyUp.Tests
         public void AnEditedConfigIsReadClampedAndWindowChangesAreSaved()
         {
             using var session = new Session();
-            var path = ConfigOf(session, "Ann", "[Keys]\nWindowKey = F7\n[Display]\nShowIcon = false\n" +
+            var path = session.Config("Ann", "[Keys]\nWindowKey = F7\n[Display]\nShowIcon = false\n" +
                 "[Riding]\nRideHeight = 9\nRideChoice = -3\n[Following]\nWalkGap = 0.1\nCatchUpDistance = 500\n");
             var (ann, _) = session.Buddies("Ann", "Bob");
             var config = File.ReadAllText(path);
