@@ -19,10 +19,10 @@ namespace BuddyUp
                 Buddy, CompleteBuddy);
             OnTogetherMods.Shared.ShellLink.Add("ride", "Buddy Up", "ride <buddy>",
                 "Climbs onto a buddy's head. buddy stop (or the stand-up key) hops you off.",
-                args => Together(args, ride: true), CompleteBuddies);
+                args => Together(args, ride: true), (args, index) => CompleteBuddies(args, index, ride: true));
             OnTogetherMods.Shared.ShellLink.Add("walk", "Buddy Up", "walk <buddy> | walk stop",
                 "Walks with a buddy, by itself. walk stop stops.",
-                args => Together(args, ride: false), CompleteBuddies);
+                args => Together(args, ride: false), (args, index) => CompleteBuddies(args, index, ride: false));
         }
 
         static string Buddy(string[] args)
@@ -200,11 +200,12 @@ namespace BuddyUp
             return null;
         }
 
-        static string[] CompleteBuddies(string[] args, int index)
+        // Only walk takes the stop word; ride is got off with buddy stop.
+        static string[] CompleteBuddies(string[] args, int index, bool ride)
         {
             var buddies = BuddyController.Instance?.BuddyList;
             if (index != 0 || buddies == null) return null;
-            return buddies.List.Select(Name).Concat(new[] { "stop" }).ToArray();
+            return buddies.List.Select(Name).Concat(ride ? Array.Empty<string>() : new[] { "stop" }).ToArray();
         }
     }
 }

@@ -96,7 +96,8 @@ namespace BuddyUp.Tests
             Assert.Equal(new[] { "buddy no Cy" }, Lines(ann.Do("tab buddy no c")));
             Assert.Equal(new[] { "buddy bye Bob" }, Lines(ann.Do("tab buddy bye ")));
             Assert.Equal(new[] { "buddy stop", "buddy shake" }, Lines(ann.Do("tab buddy s")));
-            Assert.Equal(new[] { "ride Bob", "ride stop" }, Lines(ann.Do("tab ride ")));
+            Assert.Equal(new[] { "ride Bob" }, Lines(ann.Do("tab ride ")));
+            Assert.Equal(new[] { "walk Bob", "walk stop" }, Lines(ann.Do("tab walk ")));
         }
     }
 }
