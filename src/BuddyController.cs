@@ -364,14 +364,14 @@ internal sealed class BuddyController : MonoBehaviour
         // The icon is drawn above even when the panel stack is hidden.
         if (OnTogetherMods.Shared.PanelStack.Hidden) { return; }
         if (_titleStyle == null) { MakeStyles(); }
-        var guiOld = OnTogetherMods.Shared.PanelStack.Begin(out var scale);
+        var guiOld = OnTogetherMods.Shared.PanelStack.Begin(out var layoutWidth);
         try
         {
         if (_open && Game.InWorld) { DrawWindow(); }
         if (_notice != null && Time.unscaledTime < _noticeUntil)
         {
             var size = _noticeBox.Measure(_notice);
-            _noticeBox.Draw(new Rect((scale - size.x) / 2f, NoticeY, size.x, size.y), _notice);
+            _noticeBox.Draw(new Rect((layoutWidth - size.x) / 2f, NoticeY, size.x, size.y), _notice);
         }
         }
         catch (Exception e) when (e is not ExitGUIException) { Plugin.Log.LogError(e); }
@@ -514,12 +514,12 @@ internal sealed class BuddyController : MonoBehaviour
     private List<Action<Rect>> AboutMeRows()
     {
         var rows = new List<Action<Rect>>();
-        var me = _onMyHead;
-        if (me != null)
+        var riders = _onMyHead;
+        if (riders != null)
         {
             rows.Add(r =>
             {
-                _canvas.Name(new Rect(r.x, r.y, r.width - 96f - 8f, r.height), me, White);
+                _canvas.Name(new Rect(r.x, r.y, r.width - 96f - 8f, r.height), riders, White);
                 if (GUI.Button(new Rect(r.xMax - 96f, r.y, 96f, r.height), "Shake off", _buttonStyle))
                 { _clicks.Add(ShakeOff); }
             });

@@ -206,8 +206,8 @@ namespace BuddyUp
             float dt = Time.unscaledDeltaTime;
             float walk = Game.WalkSpeed(move);
             bool rush = ahead.magnitude > MovingSpeed;
-            Vector3 o = Flat(spot + ahead * LeadSeconds - at);
-            float toHere = o.magnitude;
+            Vector3 offset = Flat(spot + ahead * LeadSeconds - at);
+            float toHere = offset.magnitude;
 
             // While they move, we move. Otherwise keep going until we arrive, and set off
             // again only once we're clearly behind: no starting and stopping while just short.
@@ -243,8 +243,8 @@ namespace BuddyUp
             // Moving with them: their pace plus a pull toward our place. Otherwise walk there,
             // easing off as we get close.
             Vector3 want = rush
-                ? ahead + o * CatchUpRate
-                : o / toHere * walk * Mathf.Clamp(toHere / SlowDistance, MinInput, 1f);
+                ? ahead + offset * CatchUpRate
+                : offset / toHere * walk * Mathf.Clamp(toHere / SlowDistance, MinInput, 1f);
             float max = walk * MaxPush;
             // With walk 4 m/s the cap is 5.64 m/s, which is a stick length of 1.41 after dividing
             // by walk below.

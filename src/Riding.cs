@@ -265,13 +265,13 @@ namespace BuddyUp
             }
 
             var head = Game.Head(under).position + Vector3.up * ride.Height;
-            var pos = mine.transform;
+            var tr = mine.transform;
 
             if (late)
             {
                 // Only place them while they're roughly where they belong;
                 // further away we leave them where they are.
-                bool settled = (pos.position - head).sqrMagnitude <= GlueReach * GlueReach;
+                bool settled = (tr.position - head).sqrMagnitude <= GlueReach * GlueReach;
                 _glued[rider] = settled;
                 if (!settled) return;
             }
@@ -279,7 +279,7 @@ namespace BuddyUp
             else if (!_glued.TryGetValue(rider, out bool was) || !was) return;
 
             // Only the carrier's yaw is taken. Pitch and roll are always zero.
-            pos.SetPositionAndRotation(head, Quaternion.Euler(0, under.transform.eulerAngles.y, 0));
+            tr.SetPositionAndRotation(head, Quaternion.Euler(0, under.transform.eulerAngles.y, 0));
         }
 
         // Where to step off to: a short step to his right, his left or behind
@@ -302,10 +302,10 @@ namespace BuddyUp
 
         int Depth(ulong rider, Buddies buddies)
         {
-            int driver = 0;
+            int depth = 0;
             // The count stops at 16, so a rider in a circle gets depth 16.
-            for (ulong r = CarrierOf(rider, buddies); r != 0 && driver < 16; driver++, r = CarrierOf(r, buddies)) { }
-            return driver;
+            for (ulong r = CarrierOf(rider, buddies); r != 0 && depth < 16; depth++, r = CarrierOf(r, buddies)) { }
+            return depth;
         }
 
         // Where a player is, ours included: if Game.PlayerOf doesn't find our
