@@ -14,7 +14,7 @@ namespace BuddyUp
         private const float LeadSeconds = 0.1f;          // head for where they'll be a moment from now
         private const float MovingSpeed = 0.3f;          // absolute speed below which they count as standing still (m/s)
         private const float SpeedSmoothing = 0.1f;       // seconds over which their measured speed settles
-        private const float Hopped = 3f;
+        private const float Hopped = 3f;                 // a jump further than this in one frame doesn't count toward their speed (metres)
         private const float MaxPush = 1.41f;             // the longest the stick can be
         private const float SteerEase = 15f;             // how smoothly the stick turns (larger = snappier)
         private const float StuckSeconds = 0.8f;         // how often we check whether we're stuck (seconds)
@@ -32,7 +32,7 @@ namespace BuddyUp
         private const float DeskSpacing = 1.25f;         // apart at a desk
         private const float PlainSpacing = 0.85f;        // apart at a plain seat or a bed
         private const float PathStep = 0.25f;            // two places in their path closer together than this are the same place (metres)
-        private const float Teleported = 10f;            // a jump further than this in one frame is them being moved, not walking (metres)
+        private const float Teleported = 10f;            // a jump further than this in one frame doesn't count toward their speed (metres)
         private static bool _jump;
         /// <summary>
         /// Reading the jump request clears it, so each request gives at most one jump however often
@@ -294,7 +294,7 @@ namespace BuddyUp
             var flat = Flat(position);
             // A jump in one frame is them being moved rather than walking, so it doesn't
             // count toward their speed
-            if (_haveLeaderAt && dt > 0f && (flat - _leaderAt).sqrMagnitude <= 9f)
+            if (_haveLeaderAt && dt > 0f && (flat - _leaderAt).sqrMagnitude <= Hopped * Hopped)
             {
                 var velocity = (flat - _leaderAt) / dt;
                 // Exponential smoothing over 0.1 s. At 60 fps each frame moves about 15% toward
