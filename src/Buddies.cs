@@ -189,9 +189,9 @@ internal sealed class Buddies
         MyCarrier = carrier;
         // Height goes out as whole centimetres in invariant culture, so 1.234 becomes "123"
         // whatever the locale.
-        _myRide = carrier != 0 ? $"RIDE {carrier} {(Mathf.RoundToInt(height * 100)).ToString(CultureInfo.InvariantCulture)}" : null;
+        _myRide = carrier != 0 ? $"RIDE {carrier} {Mathf.RoundToInt(height * 100).ToString(CultureInfo.InvariantCulture)}" : null;
         // A carrier of 0 fails the receiver's check, which drops the ride.
-        _lobby.Send(_myRide ?? $"RIDE 0 0");
+        _lobby.Send(_myRide ?? "RIDE 0 0");
     }
 
     // Ask whoever is standing on this player's shoulders to come down.
@@ -204,14 +204,14 @@ internal sealed class Buddies
         MyFollow = target;
         _myFollow = target != 0 ? $"FOLLOW {target}" : null;
         // FOLLOW 0 is read as a leader of 0, which clears the follow on other players.
-        _lobby.Send(_myFollow ?? $"FOLLOW 0");
+        _lobby.Send(_myFollow ?? "FOLLOW 0");
     }
 
     public void SendSit(PlayerFocusController me)
     {
         _mySit = Game.SitsFree(me)
             ? $"SIT {(int)me.FocusType} {Game.MyAnim()} {(me.IsDesk ? 1 : 0)}"
-            : $"SIT SEAT";
+            : "SIT SEAT";
         _lobby.Send(_mySit);
     }
 

@@ -43,7 +43,7 @@ internal sealed class BuddyController : MonoBehaviour
     private float _pendingRideUntil;
 
     private bool _open;
-    private OnTogetherMods.Shared.IconBar.Click _iconClick;
+    private IconBar.Click _iconClick;
 
     private string _onMyHead, _withMe, _ridingName;
 
@@ -80,12 +80,12 @@ internal sealed class BuddyController : MonoBehaviour
         _buddies.ShakenOff += OnShakenOff;
         _riding.Notice += Notice;
         _following.Notice += Notice;
-        UnityEngine.Application.onBeforeRender += OnBeforeRender;
+        Application.onBeforeRender += OnBeforeRender;
     }
 
     private void OnDestroy()
     {
-        UnityEngine.Application.onBeforeRender -= OnBeforeRender;
+        Application.onBeforeRender -= OnBeforeRender;
         if (ReferenceEquals(Instance, this)) { Instance = null; IsMouseOverWindow = false; }
         _blocker?.Destroy();
         _canvas.Destroy();
@@ -107,14 +107,14 @@ internal sealed class BuddyController : MonoBehaviour
             // between GUI passes. The list is copied and cleared before running, so anything
             // queued while the actions run waits for the next frame.
             var click = _iconClick;
-            _iconClick = OnTogetherMods.Shared.IconBar.Click.None;
+            _iconClick = IconBar.Click.None;
             var clicks = _clicks.ToList();
             _clicks.Clear();
             // Left-click the icon as well as the key.
-            if (click == OnTogetherMods.Shared.IconBar.Click.Left
+            if (click == IconBar.Click.Left
                 || (S.WindowKey.Value != KeyCode.None && Input.GetKeyDown(S.WindowKey.Value) && !Game.IsTyping()))
             { _open = !_open; }
-            if (click == OnTogetherMods.Shared.IconBar.Click.Right) { QuickAction(); }
+            if (click == IconBar.Click.Right) { QuickAction(); }
             foreach (var run in clicks) { run(); }
             _buddies.Update();
             var giveWayTo = _buddies.GiveWayTo();
@@ -345,7 +345,7 @@ internal sealed class BuddyController : MonoBehaviour
         foreach (var id in ids) { rows.Add(new KeyValuePair<ulong, string>(id, Game.PlayerName(id))); }
         // Sorted by name without tags, ignoring case, before trimming. Past MaxListed, the names
         // that sort last are the ones dropped.
-        rows.Sort((a, b) => string.Compare(OnTogetherMods.Shared.PlayerNames.WithoutTags(a.Value), OnTogetherMods.Shared.PlayerNames.WithoutTags(b.Value), StringComparison.OrdinalIgnoreCase));
+        rows.Sort((a, b) => string.Compare(PlayerNames.WithoutTags(a.Value), PlayerNames.WithoutTags(b.Value), StringComparison.OrdinalIgnoreCase));
         if (rows.Count > MaxListed) { rows.RemoveRange(MaxListed, rows.Count - MaxListed); }
     }
 
@@ -354,17 +354,17 @@ internal sealed class BuddyController : MonoBehaviour
         if (S.ShowIcon.Value)
         {
             var occupied = _riding.Carrier != 0 || _following.Target != 0;
-            var state = _open ? OnTogetherMods.Shared.IconBar.State.On : occupied ? OnTogetherMods.Shared.IconBar.State.Occupied : OnTogetherMods.Shared.IconBar.State.Normal;
+            var state = _open ? IconBar.State.On : occupied ? IconBar.State.Occupied : IconBar.State.Normal;
             var secondary = _riding.Carrier != 0 ? "Right-click: get off" : _following.Target != 0 ? "Right-click: stop walking together" : null;
-            var hit = OnTogetherMods.Shared.IconBar.Draw(PanelId, 47, Icon.Pixels, state, "Buddy Up", S.WindowKey.Value, secondary);
+            var hit = IconBar.Draw(PanelId, 47, Icon.Pixels, state, "Buddy Up", S.WindowKey.Value, secondary);
             // Only a real click is stored. A later GUI pass in the same frame returns None and
             // must not wipe a click that Update has not read yet.
-            if (hit != OnTogetherMods.Shared.IconBar.Click.None) { _iconClick = hit; }
+            if (hit != IconBar.Click.None) { _iconClick = hit; }
         }
         // The icon is drawn above even when the panel stack is hidden.
-        if (OnTogetherMods.Shared.PanelStack.Hidden) { return; }
+        if (PanelStack.Hidden) { return; }
         if (_titleStyle == null) { MakeStyles(); }
-        var guiOld = OnTogetherMods.Shared.PanelStack.Begin(out var layoutWidth);
+        var guiOld = PanelStack.Begin(out var layoutWidth);
         try
         {
         if (_open && Game.InWorld) { DrawWindow(); }
@@ -375,7 +375,7 @@ internal sealed class BuddyController : MonoBehaviour
         }
         }
         catch (Exception e) when (e is not ExitGUIException) { Plugin.Log.LogError(e); }
-        finally { OnTogetherMods.Shared.PanelStack.End(guiOld); }
+        finally { PanelStack.End(guiOld); }
     }
 
     private void DrawWindow()
@@ -402,7 +402,7 @@ internal sealed class BuddyController : MonoBehaviour
         // between sections, and Pad again. Example: 2 sections with 3 rows gives 10 + 28 + 3×32 −
         // 4 + 8 + 10 = 148.
         var height = Pad + RowHeight + rowCount * (RowHeight + Gap) - Gap + (sections.Count - 1) * SectionGap + Pad;
-        var window = OnTogetherMods.Shared.PanelStack.Place(PanelId, 75, new Vector2(Width, height));
+        var window = PanelStack.Place(PanelId, 75, new Vector2(Width, height));
         // Panel rects are in a 1080-high layout space. The click blocker needs screen pixels.
         // Example: on a 1440-high screen the factor is 1.333, so y = 100 becomes 133.3.
         var toScreen = Screen.height / 1080f;

@@ -10,7 +10,6 @@ using OnTogetherMods.Shared;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using PlayerPanelUI = PlayerPanelController;
 
 namespace BuddyUp
 {
@@ -199,7 +198,7 @@ namespace BuddyUp
             if (steamId == 0UL || !InWorld) return null;
             try
             {
-                var players = NetworkSingleton<PlayerPanelUI>.I;
+                var players = NetworkSingleton<PlayerPanelController>.I;
                 if (players == null || players.PlayerSteamIDs == null || players.PlayerControllers == null) return null;
                 // Only a change of id formats a new string.
                 if (steamId != _lastId) { _lastId = steamId; _lastIdText = steamId.ToString(); }

@@ -14,13 +14,13 @@ namespace BuddyUp
         public static void Register()
         {
             // Each command takes a usage line, its help, the handler and a name completer.
-            OnTogetherMods.Shared.ShellLink.Add("buddy", "Buddy Up", "buddy [name | yes <name> | no <name> | bye <name> | stop | shake]",
+            ShellLink.Add("buddy", "Buddy Up", "buddy [name | yes <name> | no <name> | bye <name> | stop | shake]",
                 "buddy shows your buddies and who else has Buddy Up. buddy <name> asks them to be your buddy (or says yes, if they asked you); buddy no <name> says no; buddy bye <name> ends it. buddy stop gets you off a head or stops walking; buddy shake shakes everyone off your head.",
                 Buddy, CompleteBuddy);
-            OnTogetherMods.Shared.ShellLink.Add("ride", "Buddy Up", "ride <buddy>",
+            ShellLink.Add("ride", "Buddy Up", "ride <buddy>",
                 "Climbs onto a buddy's head. buddy stop (or the stand-up key) hops you off.",
                 args => Together(args, ride: true), (args, index) => CompleteBuddies(args, index, ride: true));
-            OnTogetherMods.Shared.ShellLink.Add("walk", "Buddy Up", "walk <buddy> | walk stop",
+            ShellLink.Add("walk", "Buddy Up", "walk <buddy> | walk stop",
                 "Walks with a buddy, by itself. walk stop stops.",
                 args => Together(args, ride: false), (args, index) => CompleteBuddies(args, index, ride: false));
         }
