@@ -124,14 +124,14 @@ internal sealed class Buddies
             _circle.Add(up);
             up = DirectLeader(up);
         }
-        // first is the latest link time in the loop. Members that linked within TieSeconds of it
+        // The latest link time in the loop. Members that linked within TieSeconds of it
         // tie, and the highest id among them wins: with links at 10.0, 10.5 and 5.0, the cut-off
         // is 9.5, so the two later ones tie.
-        var first = float.MinValue;
-        foreach (var id in _circle) first = Mathf.Max(first, LinkedAt(id));
+        var latest = float.MinValue;
+        foreach (var id in _circle) latest = Mathf.Max(latest, LinkedAt(id));
         var best = 0UL;
         foreach (var id in _circle)
-            if (LinkedAt(id) >= first - TieSeconds && id > best) best = id;
+            if (LinkedAt(id) >= latest - TieSeconds && id > best) best = id;
         // Only the chosen member's own follower sees them; everyone else in the loop gets 0.
         return DirectLeader(best) == me ? best : 0;
     }
