@@ -32,7 +32,7 @@ namespace BuddyUp
         private const float DeskSpacing = 1.25f;         // apart at a desk
         private const float PlainSpacing = 0.85f;        // apart at a plain seat or a bed
         private const float PathStep = 0.25f;            // two places in their path closer together than this are the same place (metres)
-        private const float Teleported = 10f;            // a jump further than this in one frame doesn't count toward their speed (metres)
+        private const float Teleported = 10f;            // a jump further than this in one frame is them being moved, not walking (metres)
         private static bool _jump;
         /// <summary>
         /// Reading the jump request clears it, so each request gives at most one jump however often
